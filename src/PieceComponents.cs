@@ -194,29 +194,28 @@ namespace RecipeManager
 
 		private static void ApplyStation(string key, GameObject prefab, PieceModification def, bool ownStation)
 		{
-			CraftingStation station = Part<CraftingStation>(key, prefab, "station", StationFields);
+			var station = Part<CraftingStation>(key, prefab, "station", StationFields);
 			if (station == null)
 			{
 				return;
 			}
 
-			CraftingStationSettings s = def.station;
-			// The name from Tokens.Resolve comes first. When it yields null on an added piece with
-			// its own station, the piece's m_name is used if def.PieceName is set and a Piece
-			// exists; otherwise the prefab name is used.
-			string name = Tokens.Resolve(s?.name, "rm_piece_", prefab.name, "_station");
-			if (name == null && ownStation)
+			var s = def.station;
+			var stationName = Tokens.Resolve(s?.name, "rm_piece_", prefab.name, "_station");
+			// A bench added without a name of its own takes the piece's name, or else the prefab's.
+			if (stationName == null && ownStation)
 			{
-				Piece piece = prefab.GetComponent<Piece>();
-				name = def.PieceName != null && piece != null ? piece.m_name : prefab.name;
+				var ownPiece = prefab.GetComponent<Piece>();
+				// The piece's own m_name is used only when this modification sets a piece name and
+				// the prefab has a Piece. Otherwise the prefab name is used.
+				stationName = def.PieceName != null && ownPiece != null ? ownPiece.m_name : prefab.name;
 			}
-
-			if (name != null)
+			// With no name resolved, the bench keeps its current m_name.
+			if (stationName != null)
 			{
-				station.m_name = name;
+				station.m_name = stationName;
 			}
-
-			// Without a station block, only the name is changed.
+			// A bench reached only through ownStation gets its name and nothing else.
 			if (s == null)
 			{
 				return;
@@ -227,11 +226,12 @@ namespace RecipeManager
 			Set(ref station.m_extraRangePerLevel, s.extraRangePerLevel);
 			Set(ref station.m_useDistance, s.useDistance);
 
-			// Only turning the roof requirement on is blocked when m_roofCheckPoint is missing.
-			// False or null still goes through Set.
+			// A roof can't be required without a point to check for one from.
 			if (s.craftRequiresRoof == true && station.m_roofCheckPoint == null)
 			{
-				Logger.LogWarning($"Piece modification '{key}' makes {prefab.name} need a roof, but it has no point to check for one from. That setting is ignored.");
+				// m_craftRequireRoof is left as it was, not set to false.
+				Logger.LogWarning($"Piece modification '{key}' makes {prefab.name} need a roof, but it "
+								  + "has no point to check for one from. That setting is ignored.");
 			}
 			else
 			{
@@ -419,22 +419,38 @@ namespace RecipeManager
 		};
 
 		private static readonly string[] StationFields =
-		{
-			"m_name", "m_discoverRange", "m_rangeBuild", "m_extraRangePerLevel", "m_useDistance",
-			"m_craftRequireRoof", "m_craftRequireFire", "m_showBasicRecipies", "m_canRepair"
-		};
+		[
+			nameof(CraftingStation.m_name), nameof(CraftingStation.m_discoverRange),
+			nameof(CraftingStation.m_rangeBuild), nameof(CraftingStation.m_extraRangePerLevel),
+			nameof(CraftingStation.m_useDistance), nameof(CraftingStation.m_craftRequireRoof),
+			nameof(CraftingStation.m_craftRequireFire), nameof(CraftingStation.m_showBasicRecipies),
+			nameof(CraftingStation.m_canRepair),
+		];
 
-		private static readonly string[] ExtensionFields = { "m_craftingStation", "m_maxStationDistance", "m_stack", "m_continousConnection" };
-		private static readonly string[] ContainerFields = { "m_width", "m_height", "m_checkGuardStone", "m_autoDestroyEmpty" };
+		private static readonly string[] ExtensionFields =
+		[
+			nameof(StationExtension.m_craftingStation), nameof(StationExtension.m_maxStationDistance),
+			nameof(StationExtension.m_stack), nameof(StationExtension.m_continousConnection),
+		];
+		private static readonly string[] ContainerFields =
+		[
+			nameof(Container.m_width), nameof(Container.m_height),
+			nameof(Container.m_checkGuardStone), nameof(Container.m_autoDestroyEmpty),
+		];
 
 		private static readonly string[] FireplaceFields =
-		{
-			"m_startFuel", "m_maxFuel", "m_secPerFuel", "m_infiniteFuel", "m_fuelItem", "m_canTurnOff", "m_canRefill",
-			"m_igniteInterval", "m_igniteChance", "m_igniteSpread"
-		};
+		[
+			nameof(Fireplace.m_startFuel), nameof(Fireplace.m_maxFuel), nameof(Fireplace.m_secPerFuel),
+			nameof(Fireplace.m_infiniteFuel), nameof(Fireplace.m_fuelItem), nameof(Fireplace.m_canTurnOff),
+			nameof(Fireplace.m_canRefill), nameof(Fireplace.m_igniteInterval), nameof(Fireplace.m_igniteChance),
+			nameof(Fireplace.m_igniteSpread),
+		];
 
-		/// <summary>Keyed by prefab name.</summary>
-		private static readonly Dictionary<string, List<(Component, FieldSnapshot)>> Originals = new Dictionary<string, List<(Component, FieldSnapshot)>>();
+		/// <summary>
+		/// Keyed by prefab name, with one entry per component. Prefabs sharing a name share one
+		/// list, and entries are told apart by component reference.
+		/// </summary>
+		private static readonly Dictionary<string, List<(Component component, FieldSnapshot original)>> Originals = new();
 
 		private static readonly List<Container> AddedContainers = new List<Container>();
 		/// <summary>

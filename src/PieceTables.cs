@@ -10,6 +10,8 @@ using System.Collections.Generic;
 using System.Linq;
 using Jotunn.Managers;
 using RecipeManager.Common;
+using UnityEngine;
+using Logger = RecipeManager.Common.Logger;
 
 namespace RecipeManager
 {
@@ -40,31 +42,36 @@ namespace RecipeManager
             }
         }
 
-        /// <summary>
-        ///   The name the game saved on a table, whatever spelling the config file used.
-        /// </summary>
+        // the name the table or tool is registered under. The config may spell it
+        // with other capitals.
         internal static string CanonicalName(string configured)
         {
-            if (String.IsNullOrEmpty(configured))
-                return null;
-
-            // Matching ignores case, so "hammer" returns "Hammer". Table assets are searched
-            // before items.
-            foreach (UnityEngine.Object asset in PrefabManager.Cache.GetPrefabs(typeof(PieceTable)).Values)
+            if (string.IsNullOrEmpty(configured))
             {
-                if (asset is PieceTable table &&
-                    String.Equals(table.name, configured, StringComparison.OrdinalIgnoreCase))
-                    return table.name;
+                return null;
             }
 
-            foreach (UnityEngine.Object asset in PrefabManager.Cache.GetPrefabs(typeof(ItemDrop)).Values)
+            // PieceTable prefabs are searched before items, so a table wins over a tool item
+            // spelled the same. "hammer" resolves to a table registered as "Hammer".
+            foreach (UnityEngine.Object prefab in PrefabManager.Cache.GetPrefabs(typeof(PieceTable)).Values)
             {
-                // An item only counts when it has build pieces, so the name of a weapon returns
-                // null.
-                if (asset is ItemDrop item &&
-                    String.Equals(item.name, configured, StringComparison.OrdinalIgnoreCase) &&
-                    item.m_itemData?.m_shared?.m_buildPieces != null)
+                if (prefab is PieceTable table && string.Equals(table.name, configured, StringComparison.OrdinalIgnoreCase))
+                {
+                    return table.name;
+                }
+            }
+
+            // a tool item whose shared data holds a table of pieces counts too, by
+            // the item's name
+            foreach (UnityEngine.Object prefab in PrefabManager.Cache.GetPrefabs(typeof(ItemDrop)).Values)
+            {
+                // An item with no build pieces does not count as a tool.
+                if (prefab is ItemDrop item
+                    && string.Equals(item.name, configured, StringComparison.OrdinalIgnoreCase)
+                    && item.m_itemData?.m_shared?.m_buildPieces != null)
+                {
                     return item.name;
+                }
             }
 
             return null;
@@ -121,190 +128,224 @@ namespace RecipeManager
             return null;
         }
 
-        /// <summary>
-        ///   Every piece that sits in some tool's list, with the name of the first tool that holds it.
-        /// </summary>
-        internal static Dictionary<UnityEngine.GameObject, string> ToolsByPiece()
+        // every piece in a tool's table, with the name of the first tool in
+        // ObjectDB that holds it
+        internal static Dictionary<GameObject, string> ToolsByPiece()
         {
-            var owners = new Dictionary<UnityEngine.GameObject, string>();
-
+            Dictionary<GameObject, string> where = new Dictionary<GameObject, string>();
+            // Returns an empty map before ObjectDB is loaded.
             if (ObjectDB.instance == null)
-                return owners;
-
-            foreach (var item in ObjectDB.instance.m_items)
             {
-                var table = item != null
-                    ? item.GetComponent<ItemDrop>()?.m_itemData?.m_shared?.m_buildPieces
-                    : null;
+                return where;
+            }
 
-                if (table == null || table.m_pieces == null)
-                    continue;
-
-                foreach (var piece in table.m_pieces)
+            foreach (GameObject prefab in ObjectDB.instance.m_items)
+            {
+                PieceTable table = prefab ? prefab.GetComponent<ItemDrop>()?.m_itemData?.m_shared?.m_buildPieces : null;
+                if (table == null || table.m_pieces is null)
                 {
-                    // The ContainsKey check keeps the first owner and stops Add from throwing on a
-                    // piece that two tools hold.
-                    if (piece != null && !owners.ContainsKey(piece))
-                        owners.Add(piece, item.name);
+                    continue;
+                }
+
+                foreach (GameObject piece in table.m_pieces)
+                {
+                    // The first tool in m_items wins for a piece held by several.
+                    if (piece != null && !where.ContainsKey(piece))
+                    {
+                        where.Add(piece, prefab.name);
+                    }
                 }
             }
 
-            return owners;
+            return where;
         }
 
-        /// <summary>
-        ///   The name of the piece table that holds this piece. A piece carries no back pointer
-        ///   to its table: whichever menu a tool shows is its own table's list.
-        /// </summary>
-        internal static string TableNameOf(UnityEngine.GameObject piece)
+        // the name of the table of pieces a prefab is in, or null
+        internal static string TableNameOf(GameObject piece)
         {
             if (piece == null)
-                return null;
-
-            foreach (UnityEngine.Object asset in PrefabManager.Cache.GetPrefabs(typeof(PieceTable)).Values)
             {
-                if (asset is PieceTable table && table.m_pieces != null && table.m_pieces.Contains(piece))
-                    return table.name;
+                return null;
             }
 
-            // A piece this pass took out of its tables still names the first one it was in.
-            if (OriginalMembership.TryGetValue(piece.name, out var previous))
+            // a PieceTable prefab that holds the piece
+            foreach (UnityEngine.Object prefab in PrefabManager.Cache.GetPrefabs(typeof(PieceTable)).Values)
             {
-                // The first recorded table that still exists is returned, so a piece taken out of
-                // every table still reports where it came from.
-                foreach (var (table, _) in previous)
+                if (prefab is PieceTable table && table.m_pieces is not null && table.m_pieces.Contains(piece))
                 {
+                    return table.name;
+                }
+            }
+
+            // otherwise the first table it was in before it was moved
+            if (OriginalMembership.TryGetValue(piece.name, out List<(PieceTable, int)> holding))
+            {
+                foreach ((PieceTable table, _) in holding)
+                {
+                    // A destroyed table tests as null and is passed over.
                     if (table != null)
+                    {
                         return table.name;
+                    }
                 }
             }
 
             return null;
         }
 
-        /// <summary>
-        ///   Takes a piece out of whatever tables hold it, without putting it in another.
-        /// </summary>
-        internal static void TakeOutOfTools(string key, UnityEngine.GameObject piece)
+        // Takes a piece out of every table that holds it, recording where it was.
+        internal static void TakeOutOfTools(string key, GameObject piece)
         {
             if (piece == null)
+            {
                 return;
+            }
 
-            var held = Holding(piece);
-
-            if (held.Count == 0)
+            List<PieceTable> holding = Holding(piece);
+            // A piece in no table is not recorded, so RevertAll leaves it alone.
+            if (holding.Count == 0)
+            {
                 return;
+            }
 
-            // Recorded before removal, so the stored indexes are the ones the piece had before it
-            // was taken out.
-            Record(piece, held);
+            // Recorded before removal, so the indices are the ones the piece had before this
+            // change.
+            Record(piece, holding);
 
-            // RemoveAll drops every copy of the piece in a table, not only the first.
-            foreach (var table in held)
-                table.m_pieces.RemoveAll(entry => entry == piece);
+            // by instance, so a copy of the piece would not be taken out as if it
+            // were the same one
+            foreach (PieceTable table in holding)
+            {
+                table.m_pieces.RemoveAll(entry => entry is not null && ReferenceEquals(entry, piece));
+            }
 
-            Logger.LogDebug($"'{key}' took {piece.name} out of " +
-                            $"{String.Join(", ", held.Select(table => table.name))}.");
+            Logger.LogDebug($"'{key}' took {piece.name} out of {string.Join(", ", holding.ConvertAll(table => table.name))}.");
         }
 
-        /// <summary>
-        ///   Moves a piece into the given table and out of every other, so it does not end up in
-        ///   two tools' menus.
-        /// </summary>
-        internal static void MoveTo(string key, UnityEngine.GameObject piece, PieceTable target)
+        // Takes a piece out of the tables it is in and adds it to the target table.
+        internal static void MoveTo(string key, GameObject piece, PieceTable target)
         {
             if (piece == null || target == null)
+            {
                 return;
+            }
 
-            var held = Holding(piece);
-
-            // A piece already held by the target alone is left as it is, and nothing is recorded
-            // for it. Otherwise, even a target that already holds it sees the piece removed and
-            // then added again at the end.
-            if (held.Count == 1 && held[0] == target)
+            List<PieceTable> holding = Holding(piece);
+            // A piece already in the target and nowhere else is left as it is. A piece in the
+            // target and other tables is taken out of all of them, then appended.
+            if (holding.Count == 1 && ReferenceEquals(holding[0], target))
+            {
                 return;
+            }
 
-            // A piece held by no table gets an empty record, so a revert only takes it out of the
-            // target. For example, a piece at index 4 in the Hammer table and moved to the
-            // Cultivator is recorded as Hammer, 4, and then appended to the Cultivator's list.
-            Record(piece, held);
+            // A piece in no table is recorded with an empty list, so RevertAll only takes it out
+            // of the target.
+            Record(piece, holding);
 
-            foreach (var table in held)
-                table.m_pieces.RemoveAll(entry => entry == piece);
+            foreach (PieceTable table in holding)
+            {
+                table.m_pieces.RemoveAll(entry => entry is not null && ReferenceEquals(entry, piece));
+            }
 
+            // Appended, so the piece shows last in the target's menu.
             target.m_pieces.Add(piece);
 
             Logger.LogDebug($"'{key}' moved {piece.name} to {target.name}.");
         }
 
-        /// <summary>
-        ///   Puts back every piece this pass has moved, in the tables and at the places it had
-        ///   there.
-        /// </summary>
+        // Puts every moved piece back in the tables it was taken out of, at the
+        // index it had there, going from the last one moved to the first.
         internal static void RevertAll()
         {
-            // First each moved piece is taken out of wherever it is now.
-            var pieces = MoveOrder.Select(name => PrefabManager.Instance.GetPrefab(name))
-                .ToList();
-
-            // Every piece is cleared out everywhere first, so putting one back cannot later be
-            // undone by removing another, and no table ends up holding a piece twice.
-            foreach (var piece in pieces)
+            List<GameObject> pieces = new List<GameObject>();
+            // A piece no longer found by name gives null. It is skipped in both passes, keeping
+            // pieces aligned with MoveOrder by index.
+            foreach (string name in MoveOrder)
             {
-                if (piece == null)
-                    continue;
-
-                foreach (var table in Holding(piece))
-                    table.m_pieces.RemoveAll(entry => entry == piece);
+                pieces.Add(PrefabManager.Instance.GetPrefab(name));
             }
 
-            // Then it goes back into every table it was recorded in, at its recorded place,
-            // in the reverse of the order the pieces were moved in.
-            for (var i = MoveOrder.Count - 1; i >= 0; i--)
+            // take the pieces out of wherever they are now first, so the inserts
+            // below do not add them twice
+            foreach (GameObject piece in pieces)
+            {
+                if (piece == null)
+                {
+                    continue;
+                }
+
+                foreach (PieceTable table in Holding(piece))
+                {
+                    table.m_pieces.RemoveAll(entry => entry is not null && ReferenceEquals(entry, piece));
+                }
+            }
+
+            // Each index was recorded after the earlier moves. Undoing in reverse keeps them
+            // valid: in [x,y,A,z,B], A is moved at 2 and then B at 3. Inserting B at 3 and then A
+            // at 2 gives [x,y,A,z,B] again.
+            for (int i = MoveOrder.Count - 1; i >= 0; i--)
             {
                 if (pieces[i] == null)
+                {
                     continue;
+                }
 
-                foreach (var (table, index) in OriginalMembership[MoveOrder[i]])
+                // The entry always exists, because Record adds to OriginalMembership and MoveOrder
+                // together.
+                foreach ((PieceTable table, int index) in OriginalMembership[MoveOrder[i]])
                 {
                     if (table != null)
-                        table.m_pieces.Insert(UnityEngine.Mathf.Clamp(index, 0, table.m_pieces.Count), pieces[i]);
+                    {
+                        // The clamp keeps the index in range when the table has shrunk. Index 5 in
+                        // a table of 3 entries inserts at 3, the end.
+                        table.m_pieces.Insert(Mathf.Clamp(index, 0, table.m_pieces.Count), pieces[i]);
+                    }
                 }
             }
         }
 
-        /// <summary>
-        ///   Only the first move of a piece is recorded, so a revert puts it back where it began.
-        /// </summary>
-        private static void Record(UnityEngine.GameObject piece, List<PieceTable> holding)
+        // where a piece was in each table before it was first moved
+        private static void Record(GameObject piece, List<PieceTable> holding)
         {
-            // Keyed by name, so a second move of the same piece keeps its first record and its
-            // place in MoveOrder.
+            // Only the first record is kept, so a piece moved twice returns to where it was before
+            // its first move.
             if (OriginalMembership.ContainsKey(piece.name))
+            {
                 return;
+            }
 
-            var was = new List<(PieceTable Table, int Index)>();
+            List<(PieceTable, int)> tables = new List<(PieceTable, int)>();
+            foreach (PieceTable table in holding)
+            {
+                // IndexOf gives the first occurrence when a table holds the piece more than once.
+                tables.Add((table, table.m_pieces.IndexOf(piece)));
+            }
 
-            foreach (var table in holding)
-                was.Add((table, table.m_pieces.IndexOf(piece)));
-
-            OriginalMembership.Add(piece.name, was);
+            OriginalMembership.Add(piece.name, tables);
             MoveOrder.Add(piece.name);
         }
 
         /// <summary>
-        ///   Every table a piece is in. Almost always one, and more only when the
-        ///   same prefab was put in two.
+        /// The tables Jotunn's PieceManager knows, each listed once, that hold this piece.
         /// </summary>
-        private static List<PieceTable> Holding(UnityEngine.GameObject piece) =>
-            PieceManager.Instance.GetPieceTables()
-                .Where(table => table != null && table.m_pieces != null && table.m_pieces.Contains(piece))
-                .Distinct()
-                .ToList();
+        private static List<PieceTable> Holding(GameObject piece)
+        {
+            List<PieceTable> holding = new List<PieceTable>();
+            foreach (PieceTable table in PieceManager.Instance.GetPieceTables())
+            {
+                if (table != null && table.m_pieces is not null && table.m_pieces.Contains(piece) && !holding.Contains(table))
+                {
+                    holding.Add(table);
+                }
+            }
 
-        /// <summary>The tables each moved piece was in, and where it stood in each.</summary>
-        private static readonly Dictionary<string, List<(PieceTable Table, int Index)>> OriginalMembership =
-            new Dictionary<string, List<(PieceTable Table, int Index)>>();
+            return holding;
+        }
+
+        // Where each moved piece was, by piece name: the tables it was in and its
+        // index in each.
+        private static readonly Dictionary<string, List<(PieceTable table, int index)>> OriginalMembership =
+            new Dictionary<string, List<(PieceTable, int)>>();
 
         /// <summary>The pieces moved, in the order they were moved, so a revert undoes them in reverse.</summary>
         private static readonly List<string> MoveOrder = new List<string>();

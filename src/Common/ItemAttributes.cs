@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using Jotunn.Managers;
-using RecipeManager.DataObjects;
+using RecipeManager.Common.DataObjects;
 using UnityEngine;
 
 namespace RecipeManager.Common

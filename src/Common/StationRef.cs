@@ -1,4 +1,7 @@
+using System;
+using System.Collections.Generic;
 using Jotunn.Managers;
+using UnityEngine;
 
 namespace RecipeManager.Common;
 

@@ -1,6 +1,10 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
 using System.Reflection;
 using HarmonyLib;
 using Jotunn.Utils;
+using UnityEngine;
 
 namespace RecipeManager.Common;
 

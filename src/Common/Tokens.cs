@@ -1,3 +1,4 @@
+using System;
 using Jotunn.Managers;
 
 namespace RecipeManager.Common;

@@ -33,7 +33,7 @@ namespace RecipeManager.Importer
       FileResult result,
       WackyNode node,
       Func<string, string> reasonFor,
-      Func<string, object, bool> sameAsGame)
+      Func<string, object, bool> sameAsGame = null)
     {
       result.Converted.AddRange(node.AllConverted());
       foreach (var dropped in node.Dropped())

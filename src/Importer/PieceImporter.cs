@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
-using RecipeManager.Common.Setings;
 using Jotunn.Managers;
 using UnityEngine;
 using Logger = Jotunn.Logger;

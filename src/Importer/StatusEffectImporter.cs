@@ -1,10 +1,10 @@
-namespace RecipeManager.Importer;
-
 using System.Collections.Generic;
 using System.Linq;
 using RecipeManager.Common;
 using RecipeManager.Common.DataObjects;
 using UnityEngine;
+
+namespace RecipeManager.Importer;
 
 /// <summary>
 /// A WackysDatabase Wacky_StatusEffects.yaml.
@@ -104,14 +104,14 @@ internal static class StatusEffectImporter
 		var cloneName = node.Str("ClonedSE")?.Trim();
 
 		// An effect that StatusEffectUpdater reports as created is handled as new even when
-		// FindEffect finds it, so its definition stays a Create and is never an Update.
+		// FindEffect finds it, so its definition stays an Add and is never a Modify.
 		var alreadyCreated = StatusEffectUpdater.IsCreated(name);
 		// with WackysDatabase running, an existing effect that names a ClonedSE may be one it created, so it is taken as new
 		var createNew = instance == null || alreadyCreated || ctx.WackyDBLoaded && !string.IsNullOrEmpty(cloneName);
 
 		var def = new StatusEffectDefinition
 		{
-			action = createNew ? StatusEffectAction.Create : StatusEffectAction.Update,
+			action = createNew ? StatusEffectAction.Add : StatusEffectAction.Modify,
 			prefab = name
 		};
 

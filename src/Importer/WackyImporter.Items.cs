@@ -125,7 +125,7 @@ internal static class ItemImporter
             teleportable = root.Bool("m_teleportable", "teleportable"),
             equipDuration = root.Float("m_equipDuration", "equipDuration"),
             questItem = root.Bool("m_questItem", "questItem"),
-            appendToolTip = ctx.PrefabRef(root, "AppendToolTip", "appendToolTip", result, cloneResolvable: true),
+            appendToolTip = ctx.PrefabRef(root, "AppendToolTip", "appendToolTip", result),
         };
 
         // Only clones need this warning. A Modify with no m_name keeps the item's current name.
@@ -226,8 +226,8 @@ internal static class ItemImporter
             ammoType = AmmoType(node),
             dodgeable = node.Bool("m_dodgeable", "weapon.dodgeable"),
             blockable = node.Bool("blockable", "weapon.blockable"),
-            spawnOnHit = ctx.PrefabRef(node, "spawn_on_hit", "weapon.spawnOnHit", result, cloneResolvable: true),
-            spawnOnHitTerrain = ctx.PrefabRef(node, "spawn_on_terrain_hit", "weapon.spawnOnHitTerrain", result, cloneResolvable: true),
+            spawnOnHit = ctx.PrefabRef(node, "spawn_on_hit", "weapon.spawnOnHit", result),
+            spawnOnHitTerrain = ctx.PrefabRef(node, "spawn_on_terrain_hit", "weapon.spawnOnHitTerrain", result),
             primaryAttack = Attack(ctx, node.Child("Primary_Attack"), "weapon.primaryAttack", result),
             secondaryAttack = Attack(ctx, node.Child("Secondary_Attack"), "weapon.secondaryAttack", result),
         };
