@@ -13,7 +13,8 @@ namespace BepInEx.Configuration
     {
         readonly BepInPlugin owner;
         readonly Dictionary<string, string> read = new Dictionary<string, string>();
-        readonly List<(string Section, string Key, string Description, ConfigEntryBase Entry)> entries = new List<(string, string, string, ConfigEntryBase)>();
+        readonly List<(string Section, string Key, string Description, Type Type, object Default, Func<object> Value)> entries =
+            new List<(string, string, string, Type, object, Func<object>)>();
 
         public ConfigFile(string configFilePath, BepInPlugin ownerMetadata)
         {
@@ -24,12 +25,9 @@ namespace BepInEx.Configuration
             foreach (string raw in File.ReadAllLines(configFilePath))
             {
                 string line = raw.Trim();
+                int at = line.IndexOf('=');
                 if (line.StartsWith("[") && line.EndsWith("]")) section = line.Substring(1, line.Length - 2).Trim();
-                else if (!line.StartsWith("#") && line.Contains('='))
-                {
-                    int at = line.IndexOf('=');
-                    read[section + "\n" + line.Substring(0, at).Trim()] = line.Substring(at + 1).Trim();
-                }
+                else if (!line.StartsWith("#") && at > 0) read[section + "\n" + line.Substring(0, at).Trim()] = line.Substring(at + 1).Trim();
             }
         }
 
@@ -41,54 +39,36 @@ namespace BepInEx.Configuration
             var entry = new ConfigEntry<T>(this, defaultValue);
             if (read.TryGetValue(section + "\n" + key, out string text))
             {
-                try { entry.SetQuietly((T)TypeDescriptor.GetConverter(typeof(T)).ConvertFromInvariantString(text)); }
+                try { entry.value = (T)TypeDescriptor.GetConverter(typeof(T)).ConvertFromInvariantString(text); }
                 catch (Exception) { }
             }
-            entries.Add((section, key, description, entry));
+            entries.Add((section, key, description, typeof(T), defaultValue, () => entry.Value));
             Save();
             return entry;
         }
 
         public void Save()
         {
-            var text = new StringBuilder();
-            text.AppendLine($"## Settings file was created by plugin {owner?.Name} v{owner?.Version}");
-            text.AppendLine($"## Plugin GUID: {owner?.GUID}");
-            foreach (var group in entries.GroupBy(e => e.Section))
+            var text = new StringBuilder($"## Settings file was created by plugin {owner.Name} v{owner.Version}\n## Plugin GUID: {owner.GUID}\n");
+            foreach (var section in entries.GroupBy(e => e.Section))
             {
-                text.AppendLine().AppendLine($"[{group.Key}]");
-                foreach (var e in group)
-                {
-                    text.AppendLine().AppendLine("## " + e.Description);
-                    text.AppendLine("# Setting type: " + e.Entry.SettingType.Name);
-                    text.AppendLine("# Default value: " + ConfigEntryBase.Text(e.Entry.DefaultValue));
-                    text.AppendLine(e.Key + " = " + ConfigEntryBase.Text(e.Entry.BoxedValue));
-                }
+                text.Append($"\n[{section.Key}]\n");
+                foreach (var e in section)
+                    text.Append($"\n## {e.Description}\n# Setting type: {e.Type.Name}\n# Default value: {Text(e.Default)}\n{e.Key} = {Text(e.Value())}\n");
             }
             Directory.CreateDirectory(Path.GetDirectoryName(ConfigFilePath));
             File.WriteAllText(ConfigFilePath, text.ToString());
         }
+
+        static string Text(object value) => value is bool b ? (b ? "true" : "false") : Convert.ToString(value, CultureInfo.InvariantCulture);
     }
 
-    public abstract class ConfigEntryBase
-    {
-        public abstract Type SettingType { get; }
-        public abstract object DefaultValue { get; }
-        public abstract object BoxedValue { get; }
-        internal static string Text(object value) => value is bool b ? (b ? "true" : "false") : Convert.ToString(value, CultureInfo.InvariantCulture);
-    }
-
-    public sealed class ConfigEntry<T> : ConfigEntryBase
+    public sealed class ConfigEntry<T>
     {
         readonly ConfigFile file;
-        readonly T defaultValue;
-        T value;
+        internal T value;
 
-        internal ConfigEntry(ConfigFile file, T defaultValue) { this.file = file; this.defaultValue = value = defaultValue; }
-
-        public override Type SettingType => typeof(T);
-        public override object DefaultValue => defaultValue;
-        public override object BoxedValue => value;
+        internal ConfigEntry(ConfigFile file, T defaultValue) { this.file = file; value = defaultValue; }
 
         public event EventHandler SettingChanged;
 
@@ -103,7 +83,5 @@ namespace BepInEx.Configuration
                 file.Save();
             }
         }
-
-        internal void SetQuietly(T newValue) => value = newValue;
     }
 }
