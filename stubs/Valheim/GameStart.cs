@@ -37,7 +37,6 @@ public static class GameStart
     }
 
     // Stand-in only: drops the game's instances, the registered prefabs and what mods registered, for the next test.
-    // The game's own prefabs are kept as they are.
     public static void Reset()
     {
         foreach (GameObject go in PrefabManager.Instance.Prefabs.Values) Object.Destroy(go);
@@ -54,5 +53,6 @@ public static class GameStart
         SynchronizationManager.Reset();
         LocalizationManager.Reset();
         Chainloader.PluginInfos.Clear();
+        VanillaContent.Clear();
     }
 }

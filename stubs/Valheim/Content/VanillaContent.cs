@@ -14,6 +14,14 @@ public static class VanillaContent
     public static readonly List<PieceTable> PieceTables = new List<PieceTable>();
     static readonly Dictionary<string, GameObject> byName = new Dictionary<string, GameObject>();
 
+    // Stand-in only: drops the content, so the next Load builds it afresh for the next test.
+    public static void Clear()
+    {
+        foreach (GameObject prefab in Prefabs) Object.Destroy(prefab);
+        foreach (Object asset in Recipes.Cast<Object>().Concat(StatusEffects)) Object.Destroy(asset);
+        Prefabs.Clear(); Items.Clear(); Recipes.Clear(); StatusEffects.Clear(); PieceTables.Clear(); byName.Clear();
+    }
+
     // Builds everything once; every prefab is an inactive GameObject.
     public static void Load()
     {
