@@ -222,7 +222,7 @@ namespace RecipeManager
             {
                 if (tracked.convertType != ConversionType.Smelter || tracked.action != ConversionAction.Add || tracked.prefab != prefab || tracked.conversions == null) continue;
                 ConversionDef def = tracked.conversions.Find(c => c.fromPrefab == conversion.m_from.name);
-                if (def?.amount != null) amount = def.amount.Value;
+                if (def != null) amount = def.amount ?? 1;
             }
             return amount < 1 ? 1 : amount;
         }
