@@ -1,4 +1,4 @@
-// Stand-in for Jotunn's NetworkManager, CustomRPC and SynchronizationManager (Jotunn can't be had here); delivery is loopback within this process.
+// Stand-in for Jotunn's NetworkManager, CustomRPC and SynchronizationManager (Jotunn can't be had here); packages travel over the stand-in ZNet's connections.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -12,8 +12,16 @@ namespace Jotunn.Managers
     {
         public static NetworkManager Instance { get; private set; } = new NetworkManager();
 
+        readonly Dictionary<string, CustomRPC> rpcs = new Dictionary<string, CustomRPC>();
+
         public CustomRPC AddRPC(string name, CustomRPC.CoroutineHandler serverReceive, CustomRPC.CoroutineHandler clientReceive) =>
-            new CustomRPC(name, serverReceive, clientReceive);
+            rpcs[name] = new CustomRPC(name, serverReceive, clientReceive);
+
+        // Stand-in only: ZNet hands each received message here in the game loop.
+        internal void Receive(long sender, string name, ZPackage package)
+        {
+            if (rpcs.TryGetValue(name, out CustomRPC rpc)) rpc.Receive(sender, package);
+        }
 
         internal static void Reset() => Instance = new NetworkManager();
     }
@@ -58,14 +66,18 @@ namespace Jotunn.Entities
             foreach (ZNetPeer peer in peers) SendPackage(peer.m_uid, package);
         }
 
-        // Stand-in: loopback. What the server sends reaches this process's client handler, what a client sends
-        // its server handler, as a coroutine started in the next EngineLoop.Tick.
+        // Stand-in: the package goes over the connection to the peer with that UID.
         public void SendPackage(long target, ZPackage package)
         {
-            var received = new ZPackage(package.GetArray());
-            CoroutineHandler handler = ZNet.instance && ZNet.instance.IsServer() ? clientReceive : serverReceive;
-            long sender = ZNet.GetUID();
-            EngineLoop.Enqueue(() => ThreadingHelper.Instance.StartCoroutine(handler(sender, received)));
+            ZNetPeer peer = ZNet.instance ? ZNet.instance.m_peers.Find(p => p.m_uid == target) : null;
+            peer?.Send(Name, package);
+        }
+
+        // Stand-in only: a server runs the server handler, a client the client handler, as a coroutine.
+        internal void Receive(long sender, ZPackage package)
+        {
+            CoroutineHandler handler = ZNet.instance && ZNet.instance.IsServer() ? serverReceive : clientReceive;
+            ThreadingHelper.Instance.StartCoroutine(handler(sender, package));
         }
     }
 }
