@@ -29,6 +29,7 @@ namespace RecipeManager
 
             CommandManager.Instance.AddConsoleCommand(new RecipeReloadCommand());
             CommandManager.Instance.AddConsoleCommand(new RecipeUnapplyCommand());
+            CommandManager.Instance.AddConsoleCommand(new RecipePrintCommand());
             CommandManager.Instance.AddConsoleCommand(new ItemReloadCommand());
             CommandManager.Instance.AddConsoleCommand(new ItemPrintCommand());
             CommandManager.Instance.AddConsoleCommand(new TextureDumpCommand());
