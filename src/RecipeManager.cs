@@ -20,6 +20,8 @@ namespace RecipeManager
 
         public static ManualLogSource Log;
 
+        private FileSystemWatcher watcher;
+
         public void Awake()
         {
             Log = Logger;
@@ -56,6 +58,26 @@ namespace RecipeManager
             PrefabManager.OnVanillaPrefabsAvailable += ItemUpdater.CreateCustomItems;
             ItemManager.OnItemsRegistered += OnObjectDBReady;
             PieceManager.OnPiecesRegistered += OnPiecesRegistered;
+
+            // A created, changed, renamed or deleted file in the top folder reloads its kind once the changes settle.
+            watcher = new FileSystemWatcher(ValConfig.GetSecondaryConfigDirectoryPath());
+            watcher.Created += OnConfigFileChanged;
+            watcher.Changed += OnConfigFileChanged;
+            watcher.Renamed += OnConfigFileChanged;
+            watcher.Deleted += OnConfigFileChanged;
+            watcher.EnableRaisingEvents = true;
+        }
+
+        /// <summary>Runs on the watcher's thread: hands the file to the kinds that take it on the game's main thread.</summary>
+        private void OnConfigFileChanged(object sender, FileSystemEventArgs e)
+        {
+            ThreadingHelper.Instance.StartSyncInvoke(() =>
+            {
+                // A watcher of an earlier start's folder (the host's or a test's game) is left alone.
+                if (watcher.Path != ValConfig.GetSecondaryConfigDirectoryPath()) return;
+                foreach (ConfigChannel channel in ValConfig.Channels)
+                    if (channel.Matches(e.Name) || e is RenamedEventArgs renamed && channel.Matches(renamed.OldName)) channel.ScheduleReload();
+            });
         }
 
         private static void OnObjectDBReady()
