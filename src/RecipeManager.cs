@@ -54,6 +54,7 @@ namespace RecipeManager
 
             // New items are cloned once the game's prefabs exist and before the ObjectDB takes them in.
             PrefabManager.OnVanillaPrefabsAvailable += ItemUpdater.CreateCustomItems;
+            PrefabManager.OnVanillaPrefabsAvailable += PieceCreator.CreateCustomPieces;
             ItemManager.OnItemsRegistered += OnObjectDBReady;
             PieceManager.OnPiecesRegistered += OnPiecesRegistered;
         }

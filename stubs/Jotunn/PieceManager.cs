@@ -14,6 +14,7 @@ namespace Jotunn.Managers
         public static event Action OnPiecesRegistered;
 
         readonly List<CustomPiece> pieces = new List<CustomPiece>();
+        readonly Dictionary<string, Piece.PieceCategory> categories = new Dictionary<string, Piece.PieceCategory>();
 
         public bool AddPiece(CustomPiece piece)
         {
@@ -21,6 +22,14 @@ namespace Jotunn.Managers
             pieces.Add(piece);
             PrefabManager.Instance.Prefabs.Add(piece.PiecePrefab.name, piece.PiecePrefab);
             return true;
+        }
+
+        // A build tab of a mod's own, numbered after the game's tabs; the same name gives the same tab.
+        public Piece.PieceCategory AddPieceCategory(string name)
+        {
+            if (!categories.TryGetValue(name, out Piece.PieceCategory category))
+                categories.Add(name, category = Piece.PieceCategory.Max + 1 + categories.Count);
+            return category;
         }
 
         // A table by its own name, or the build table of the tool item of that name.

@@ -28,8 +28,9 @@ public class Piece : MonoBehaviour
 
     public string m_name = "", m_description = "";
     public Sprite m_icon;
-    public bool m_enabled = true, m_canBeRemoved = true, m_groundPiece, m_groundOnly, m_waterPiece, m_noInWater, m_notOnWood, m_notOnFloor, m_onlyInTeleportArea, m_allowedInDungeons, m_clipGround, m_isUpgrade;
+    public bool m_enabled = true, m_canBeRemoved = true, m_groundPiece, m_groundOnly, m_waterPiece, m_noInWater, m_notOnWood, m_notOnFloor, m_onlyInTeleportArea, m_allowedInDungeons, m_clipGround, m_isUpgrade, m_allowedInDeepSnow, m_requireDeepSnow, m_canRockJade;
     public PieceCategory m_category;
+    public UsageTagFlags m_usage;
     public int m_comfort;
     public ComfortGroup m_comfortGroup;
     public float m_spaceRequirement;

@@ -18,6 +18,7 @@ public static class VanillaContent
     public static void Clear()
     {
         foreach (GameObject prefab in Prefabs) Object.Destroy(prefab);
+        foreach (PieceTable table in PieceTables) Object.Destroy(table.gameObject);
         foreach (Object asset in Recipes.Cast<Object>().Concat(StatusEffects)) Object.Destroy(asset);
         Prefabs.Clear(); Items.Clear(); Recipes.Clear(); StatusEffects.Clear(); PieceTables.Clear(); byName.Clear();
     }
