@@ -88,11 +88,11 @@ namespace RecipeManager.Tests
             Assert.Equal((20, "Wood"), (smelter.m_maxOre, smelter.m_fuelItem.name));
             Assert.Equal("CopperOre>Copper, IronScrap>Iron, Wood>Coal", string.Join(", ", smelter.m_conversion.Select(c => c.m_from.name + ">" + c.m_to.name)));
 
-            // The pieces apply elsewhere; here the entry loads as written.
             PieceModification piece = Assert.Single(ValConfig.Pieces.ReadAll()).Value;
             Assert.Equal(("smelter", "Big smelter"), (piece.prefab, piece.PieceName));
-            Assert.Equal(new[] { ("Stone", 40), ("Copper", 2) }, piece.requirements.Select(r => (r.Prefab, r.amount)));
-            Assert.Contains(piece.wearNTear.resistances, r => r.type == HitData.DamageType.NonPlayer && r.modifier == HitData.DamageModifier.Resistant);
+            Piece smelterPiece = smelter.GetComponent<Piece>();
+            Assert.Equal(new[] { ("Stone", 40), ("Copper", 2) }, smelterPiece.m_resources.Select(r => (r.m_resItem.name, r.m_amount)));
+            Assert.Equal(HitData.DamageModifier.Resistant, smelter.GetComponent<WearNTear>().m_damages.m_nonPlayer);
         }
 
         [Fact]
