@@ -203,8 +203,7 @@ namespace RecipeManager
         /// <summary>The game's item with this name, or null with a warning naming the entry.</summary>
         private static ItemDrop Item(string key, string name)
         {
-            GameObject prefab = string.IsNullOrEmpty(name) ? null : ObjectDB.instance.GetItemPrefab(name);
-            ItemDrop item = prefab != null ? prefab.GetComponent<ItemDrop>() : null;
+            ItemDrop item = RecipeBuilder.ResolveItem(name);
             if (item == null) Logger.LogWarning($"Conversion modification '{key}' uses the item '{name}', which is not an item in this game. That part of it is skipped.");
             return item;
         }
