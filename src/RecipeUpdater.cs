@@ -43,7 +43,7 @@ namespace RecipeManager
         {
             List<Recipe> recipes = ObjectDB.instance.m_recipes;
             int index = RecipeIndexForRecipeName(mod.recipeName);
-            if (index < 0) index = RecipeIndexForPrefab(mod.prefab);
+            if (index < 0 && string.IsNullOrEmpty(mod.recipeName)) index = RecipeIndexForPrefab(mod.prefab);
             Recipe original = index < 0 ? null : recipes[index];
             if (mod.action == Action.Disable)
             {

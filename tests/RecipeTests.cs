@@ -69,11 +69,17 @@ namespace RecipeManager.Tests
         [Fact]
         public void EntryWithUnknownIngredientIsSkippedWhileOthersApply()
         {
-            string typo = "  typo:\n    action: Modify\n    prefab: ShieldWood\n    recipe:\n      ingredients:\n        - prefab: Woood\n          craftCost: 3\n";
+            string typo = "  typo:\n    action: Modify\n    prefab: ShieldWood\n    recipe:\n      ingredients:\n        - prefab: Woood\n          craftCost: 3\n" +
+                "  typoName: {action: Modify, recipeName: Recipe_SwordIronn, prefab: SwordIron, craftAmount: 3}\n" +
+                "  typoOff: {action: Disable, recipeName: Recipe_ShieldWoood, prefab: ShieldWood}\n";
             using var game = new TestGame(("Recipes.yaml", Entries + typo));
             Assert.True(game.Logged("Recipe modification 'typo' was skipped: its ingredient Woood is not an item that exists"));
-            Assert.True(game.Logged("Applied 3 of 4 recipe entries."));
+            Assert.True(game.Logged("Recipe modification 'typoName' was skipped: no recipe for Recipe_SwordIronn exists to modify"));
+            Assert.True(game.Logged("Recipe modification 'typoOff' disables Recipe_ShieldWoood, which is not a recipe in this game"));
+            Assert.True(game.Logged("Applied 3 of 6 recipe entries."));
             Assert.Same(VanillaContent.Recipes.Find(r => r.name == "Recipe_ShieldWood"), Get("Recipe_ShieldWood"));
+            Assert.True(Get("Recipe_ShieldWood").m_enabled);
+            Assert.Equal(2, Get("Recipe_SwordIron").m_amount);
             Assert.Equal("Bronze 5, Iron 10", Costs(Get("Recipe_SwordIron"), 1));
         }
 
