@@ -398,7 +398,7 @@ namespace RecipeManager
 		/// This is the one rule behind every optional setting: null means keep the current value,
 		/// and a value means overwrite. No range checks are made here.
 		/// </summary>
-		private static void Set<T>(ref T field, T? configured) where T : struct
+		internal static void Set<T>(ref T field, T? configured) where T : struct
 		{
 			if (configured != null)
 			{

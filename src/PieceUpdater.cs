@@ -6,6 +6,7 @@ using RecipeManager.Common.DataObjects;
 using RecipeManager.Patches;
 using UnityEngine;
 using Logger = RecipeManager.Common.Logger;
+using static RecipeManager.PieceComponents;
 
 namespace RecipeManager
 {
@@ -166,11 +167,6 @@ namespace RecipeManager
             ItemDrop item = RecipeBuilder.ResolveItem(configured);
             if (item == null && !string.IsNullOrEmpty(configured)) Logger.LogWarning($"Piece modification '{key}' burns {configured}, which is not an item. The fireplace keeps its fuel.");
             return item;
-        }
-
-        private static void Set<T>(ref T field, T? configured) where T : struct
-        {
-            if (configured != null) field = configured.Value;
         }
 
         /// <summary>
