@@ -32,7 +32,7 @@ namespace RecipeManager.Tests
             using var game = new TestGame();
             string root = Default(game);
             Wacky(root, "Items/Item_SwordWackyJob.yml", "name: SwordWackyJob\nclonePrefabName: SwordIron\nm_name: Wacky sword\nm_weight: 2.5\n" +
-                "customIcon: wacky.png\nDamage:\n  Slash: 50\nSE_Equip:\n  EffectName: SE_WackyJob\nmaterial: shiny\n");
+                "customIcon: wacky.png\nDamage:\n  Slash: 50\nSE_Equip:\n  EffectName: SE_WackyJob\nmaterial: shiny\ndamageModifiers:\n- Water:Resistant\n");
             var icon = new Texture2D(4, 4);
             for (int i = 0; i < 16; i++) icon.SetPixel(i % 4, i / 4, Red);
             Directory.CreateDirectory(Path.Combine(root, "Icons"));
@@ -60,6 +60,8 @@ namespace RecipeManager.Tests
             Assert.Contains("material - visual changes are not part of RecipeManager", report);
             Assert.Contains("Written as wacky_piece_smelter (Modify) in Wacky_Pieces.yaml", report);
             Assert.DoesNotContain("Cached", report);
+            // Water is dropped, so no resistance is left and the item keeps its own.
+            Assert.DoesNotContain("resistances", File.ReadAllText(Path.Combine(output, "Wacky_Items.yaml")));
 
             // Moved into the RecipeManager folder, the files load and apply at the next start.
             foreach (string kind in kinds) File.Copy(Path.Combine(output, "Wacky_" + kind + ".yaml"), Path.Combine(game.ConfigDir, "Wacky_" + kind + ".yaml"));

@@ -512,8 +512,9 @@ internal static class ItemImporter
 
     private static List<DamageResistance> Resistances(WackyNode node, ImportReport.FileResult result)
     {
-        // Three outcomes: a missing key gives null and writes nothing, an empty list also gives
-        // null, and a delete gives an empty list that removes every resistance.
+        // Three outcomes: a missing key gives null and writes nothing, an empty list (or one whose
+        // every entry is left out) also gives null, and a delete gives an empty list that removes
+        // every resistance.
         var values = node.StrList("damageModifiers");
         if (values == null) return null;
         if (values.Count == 0)
@@ -571,6 +572,8 @@ internal static class ItemImporter
             }
             result2.Add(new DamageResistance { type = damageType, modifier = modifier });
         }
+        // When every entry was left out, the item keeps its resistances, as for an empty list.
+        if (result2.Count == 0) return null;
         // Recorded even when some entries were left out, since each of those already has its own
         // warning.
         node.Converted.Add("damageModifiers -> resistances");

@@ -195,7 +195,8 @@ namespace RecipeManager.Importer
         /// <summary>A key holding a list of maps.</summary>
         public List<WackyNode> ChildList(string key)
         {
-            if (!values.TryGetValue(key, out object value) || !(value is IList<object> list))
+            // A list holding anything but maps is left unread, as Child leaves a value that is not a map.
+            if (!values.TryGetValue(key, out object value) || !(value is IList<object> list) || !list.All(entry => entry is IDictionary<object, object>))
             {
                 return null;
             }

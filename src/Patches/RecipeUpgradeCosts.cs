@@ -93,6 +93,8 @@ internal static class RecipeUpgradeCosts
             costs[pair.Key] = Math.Max(0, pair.Value);
         }
 
+        // With every key ignored, nothing is registered and the ingredient keeps its own upgrade cost.
+        if (costs.Count == 0) return false;
         if (ingredient.upgradeCost is not null && ingredient.upgradeCost != 0)
             Logger.LogWarning($"{entry} gives {ingredient.prefab} both an upgradeCost and upgradeCosts. " +
                               "upgradeCosts decides what each upgrade costs, upgradeCost is ignored.");
