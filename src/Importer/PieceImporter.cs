@@ -330,7 +330,7 @@ internal static class PieceImporter
             node.Converted.Add("build: delete -> requirements: [] (free)");
             return new List<SimpleRequirement>();
         }
-        List<SimpleRequirement> result2 = new();
+        List<SimpleRequirement> requirements = new();
         for (int i = 0; i < build.Count; i++)
         {
             string entry = build[i];
@@ -343,13 +343,13 @@ internal static class PieceImporter
             if (parts.Length < 2) { result.Warnings.Add($"{where}: '{entry}' has no amount, it was left out"); continue; }
             if (!ctx.ItemKnown(prefab)) { result.Warnings.Add($"{where}: no item named {prefab} exists in this game, it was left out"); continue; }
             bool recover = parts.Length < 4 || string.Equals(parts[3].Trim(), "true", StringComparison.OrdinalIgnoreCase);
-            result2.Add(new SimpleRequirement { Prefab = prefab, amount = WackyImporter.ParseInt(parts[1], 1, where, result), recover = recover });
+            requirements.Add(new SimpleRequirement { Prefab = prefab, amount = WackyImporter.ParseInt(parts[1], 1, where, result), recover = recover });
         }
         // Returning null rather than an empty list matters here, because an empty list makes the
         // piece free.
-        if (result2.Count == 0) { node.Use("build", "no usable requirements, the piece keeps its cost"); return null; }
-        node.Converted.Add($"build -> requirements ({result2.Count})");
-        return result2;
+        if (requirements.Count == 0) { node.Use("build", "no usable requirements, the piece keeps its cost"); return null; }
+        node.Converted.Add($"build -> requirements ({requirements.Count})");
+        return requirements;
     }
 
     // Each block only applies to a piece that actually has the component, because RecipeManager never gives a piece a part it does not have.

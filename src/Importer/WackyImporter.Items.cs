@@ -531,7 +531,7 @@ internal static class ItemImporter
             return new List<DamageResistance>();
         }
 
-        var result2 = new List<DamageResistance>();
+        var resistances = new List<DamageResistance>();
         for (int i = 0; i < values.Count; i++)
         {
             string entry = values[i];
@@ -570,13 +570,13 @@ internal static class ItemImporter
                 result.Warnings.Add(string.Format("{0}: the game has no resistance to {1} damage, it was left out", where, damageType));
                 continue;
             }
-            result2.Add(new DamageResistance { type = damageType, modifier = modifier });
+            resistances.Add(new DamageResistance { type = damageType, modifier = modifier });
         }
         // When every entry was left out, the item keeps its resistances, as for an empty list.
-        if (result2.Count == 0) return null;
+        if (resistances.Count == 0) return null;
         // Recorded even when some entries were left out, since each of those already has its own
         // warning.
         node.Converted.Add("damageModifiers -> resistances");
-        return result2;
+        return resistances;
     }
 }
