@@ -1032,10 +1032,10 @@ namespace RecipeManager.Common
 				}
 			}
 
-			ItemStatusEffects item = def.statusEffects;
-			if (item != null)
+			ItemStatusEffects statusEffects = def.statusEffects;
+			if (statusEffects != null)
 			{
-				if (TryFindEffect(item.equipped, def.prefab, "equipped", warnOnMissing, out effect, out assign))
+				if (TryFindEffect(statusEffects.equipped, def.prefab, "equipped", warnOnMissing, out effect, out assign))
 				{
 					if (assign)
 					{
@@ -1047,7 +1047,7 @@ namespace RecipeManager.Common
 					success = false;
 				}
 
-				if (TryFindEffect(item.onHit, def.prefab, "onHit", warnOnMissing, out effect, out assign))
+				if (TryFindEffect(statusEffects.onHit, def.prefab, "onHit", warnOnMissing, out effect, out assign))
 				{
 					if (assign)
 					{
@@ -1060,12 +1060,12 @@ namespace RecipeManager.Common
 				}
 
 				// The chance is a plain number, but it is set here alongside the on-hit effect.
-				if (item.onHitChance != null)
+				if (statusEffects.onHitChance != null)
 				{
-					shared.m_attackStatusEffectChance = item.onHitChance.Value;
+					shared.m_attackStatusEffectChance = statusEffects.onHitChance.Value;
 				}
 
-				if (TryFindEffect(item.perfectBlock, def.prefab, "perfectBlock", warnOnMissing, out effect, out assign))
+				if (TryFindEffect(statusEffects.perfectBlock, def.prefab, "perfectBlock", warnOnMissing, out effect, out assign))
 				{
 					if (assign)
 					{
@@ -1077,7 +1077,7 @@ namespace RecipeManager.Common
 					success = false;
 				}
 
-				if (TryFindEffect(item.fullAdrenaline, def.prefab, "fullAdrenaline", warnOnMissing, out effect, out assign))
+				if (TryFindEffect(statusEffects.fullAdrenaline, def.prefab, "fullAdrenaline", warnOnMissing, out effect, out assign))
 				{
 					if (assign)
 					{

@@ -114,7 +114,7 @@ internal static class PatchManager
     internal static void Refresh()
     {
         // Created on the first Refresh and reused for every later apply and remove.
-        harmony ??= new Harmony("BralaDex.RecipeManager");
+        harmony ??= new Harmony(RecipeManager.PluginGUID);
         bool headless = GUIManager.IsHeadless();
         foreach (PatchFeature feature in Features)
         {

@@ -48,13 +48,13 @@ internal static class StationRef
             return station;
         }
 
-        Dictionary<string, CraftingStation> byToken = TokenIndex();
+        Dictionary<string, CraftingStation> index = TokenIndex();
 
         /*m_name is whatever the game knows the station by, so it is what a config is most
          *likely to copy. It is usually a $piece token, so the name is also tried with "$"
          *and "$piece_" in front, and as a prefab with "piece_" in front.
          */
-        if (byToken.TryGetValue(wanted, out station))
+        if (index.TryGetValue(wanted, out station))
         {
             return station;
         }
@@ -63,11 +63,11 @@ internal static class StationRef
         // and then as the prefab "piece_forge".
         if (!wanted.StartsWith("$", StringComparison.Ordinal))
         {
-            if (byToken.TryGetValue("$" + wanted, out station))
+            if (index.TryGetValue("$" + wanted, out station))
             {
                 return station;
             }
-            if (byToken.TryGetValue("$piece_" + wanted, out station))
+            if (index.TryGetValue("$piece_" + wanted, out station))
             {
                 return station;
             }
