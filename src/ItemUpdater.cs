@@ -260,7 +260,7 @@ namespace RecipeManager
                 // only for deliberate changes
                 if (!string.IsNullOrEmpty(def.name))
                 {
-                    shared.m_name = Tokens.Resolve(def.name, "rm_item_", def.prefab, string.Empty);
+                    shared.m_name = Tokens.Resolve(def.name, Tokens.ItemPrefix, def.prefab, string.Empty);
                 }
             }
             else
@@ -269,7 +269,7 @@ namespace RecipeManager
             }
 
             // always apply desc
-            string desc = Tokens.Resolve(def.description, "rm_item_", def.prefab, "_desc");
+            string desc = Tokens.Resolve(def.description, Tokens.ItemPrefix, def.prefab, "_desc");
             // A null result leaves the cloned or original description in place.
             if (desc != null)
             {
@@ -522,10 +522,10 @@ namespace RecipeManager
             if (string.IsNullOrEmpty(def.name))
             {
                 Logger.LogWarning($"Item addition for {def.prefab} has no 'name' set. Falling back to the prefab name - set 'name' to give it a proper display name.");
-                return Tokens.Resolve(def.prefab, "rm_item_", def.prefab, string.Empty);
+                return Tokens.Resolve(def.prefab, Tokens.ItemPrefix, def.prefab, string.Empty);
             }
 
-            return Tokens.Resolve(def.name, "rm_item_", def.prefab, string.Empty);
+            return Tokens.Resolve(def.name, Tokens.ItemPrefix, def.prefab, string.Empty);
         }
 
         #endregion

@@ -201,7 +201,7 @@ namespace RecipeManager
 			}
 
 			var s = def.station;
-			var stationName = Tokens.Resolve(s?.name, "rm_piece_", prefab.name, "_station");
+			var stationName = Tokens.Resolve(s?.name, Tokens.PiecePrefix, prefab.name, "_station");
 			// A bench added without a name of its own takes the piece's name, or else the prefab's.
 			if (stationName == null && ownStation)
 			{

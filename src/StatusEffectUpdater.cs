@@ -24,7 +24,7 @@ namespace RecipeManager
 
         internal static void Apply(StatusEffect effect, StatusEffectDefinition def, Sprite icon)
         {
-            string name = Tokens.Resolve(def.name, "rm_se_", def.prefab, string.Empty);
+            string name = Tokens.Resolve(def.name, Tokens.StatusEffectPrefix, def.prefab, string.Empty);
             // A null result means the entry gives no name, so the current name stays. The texts
             // below follow the same rule.
             if (name != null)
@@ -32,7 +32,7 @@ namespace RecipeManager
                 effect.m_name = name;
             }
 
-            string tooltip = Tokens.Resolve(def.tooltip, "rm_se_", def.prefab, "_tooltip");
+            string tooltip = Tokens.Resolve(def.tooltip, Tokens.StatusEffectPrefix, def.prefab, "_tooltip");
             if (tooltip != null)
             {
                 effect.m_tooltip = tooltip;
@@ -63,19 +63,19 @@ namespace RecipeManager
             StatusEffectMessages messages = def.messages;
             if (messages != null)
             {
-                string start = Tokens.Resolve(messages.start, "rm_se_", def.prefab, "_start");
+                string start = Tokens.Resolve(messages.start, Tokens.StatusEffectPrefix, def.prefab, "_start");
                 if (start != null)
                 {
                     effect.m_startMessage = start;
                 }
 
-                string stop = Tokens.Resolve(messages.stop, "rm_se_", def.prefab, "_stop");
+                string stop = Tokens.Resolve(messages.stop, Tokens.StatusEffectPrefix, def.prefab, "_stop");
                 if (stop != null)
                 {
                     effect.m_stopMessage = stop;
                 }
 
-                string repeat = Tokens.Resolve(messages.repeat, "rm_se_", def.prefab, "_repeat");
+                string repeat = Tokens.Resolve(messages.repeat, Tokens.StatusEffectPrefix, def.prefab, "_repeat");
                 if (repeat != null)
                 {
                     effect.m_repeatMessage = repeat;
