@@ -553,8 +553,8 @@ namespace RecipeManager
                 RequirementConfig requirement = new RequirementConfig
                 {
                     Item = ingrediant.prefab,
-                    Amount = (int)ingrediant.craftCost.GetValueOrDefault(),
-                    AmountPerLevel = (int)ingrediant.upgradeCost.GetValueOrDefault()
+                    Amount = ingrediant.craftCost.GetValueOrDefault(),
+                    AmountPerLevel = ingrediant.upgradeCost.GetValueOrDefault()
                 };
 
                 // An ingredient with no flat cost but with per-level upgradeCosts gets an

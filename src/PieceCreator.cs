@@ -93,7 +93,7 @@ namespace RecipeManager
                                   "fromItem. It is ignored.");
 
             // Where the new piece borrows its behaviour from.
-            var source = (GameObject)null;
+            GameObject source = null;
 
             // Both builders report the prefab the piece takes after through source, and Register
             // reads it to find the tool.

@@ -132,7 +132,7 @@ namespace RecipeManager
         /// The resources the recipe carries, or null, which leaves an Add with none and a modify
         /// with the ones the YAML changes. False when the list names an item that does not exist.
         /// </summary>
-        private static bool BuildRequirements(string key, global::RecipeManager.Common.DataObjects.SimpleRecipe recipe, bool modify, Piece.Requirement[] original, out Piece.Requirement[] resources, out string problem)
+        private static bool BuildRequirements(string key, SimpleRecipe recipe, bool modify, Piece.Requirement[] original, out Piece.Requirement[] resources, out string problem)
         {
             resources = null;
             problem = null;

@@ -30,9 +30,7 @@ internal sealed class ReadableValueDeserializer : INodeDeserializer
         {
             // Only failures on a single scalar are re-wrapped. YamlExceptions already carry their
             // own position and pass through unchanged, as do failures on lists and mappings.
-            Mark start = scalar.Start;
-            Mark end = scalar.End;
-            throw new YamlException(start, end, Describe(scalar.Value, expectedType, ex));
+            throw new YamlException(scalar.Start, scalar.End, Describe(scalar.Value, expectedType, ex));
         }
     }
 
