@@ -246,9 +246,9 @@ namespace RecipeManager
                 }
 
                 // Prefabs without an ItemDrop or shared data are skipped silently.
-                ItemDrop.ItemData.SharedData def = item.GetComponent<ItemDrop>()?.m_itemData?.m_shared;
+                ItemDrop.ItemData.SharedData shared = item.GetComponent<ItemDrop>()?.m_itemData?.m_shared;
 
-                if (def == null)
+                if (shared == null)
                 {
                     continue;
                 }
@@ -266,7 +266,7 @@ namespace RecipeManager
                     Logger.LogInfo($"Building item definition {item.name}");
                 }
 
-                dump.ItemAdditions.Add(item.name, DescribeItem(item.name, def));
+                dump.ItemAdditions.Add(item.name, DescribeItem(item.name, shared));
             }
 
             if (ValConfig.EnableDebugMode.Value)

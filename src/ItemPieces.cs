@@ -95,17 +95,17 @@ namespace RecipeManager
 
             // Added after the wrapper's renderers and meshes were destroyed, so the display keeps
             // its own.
-            Transform display_transform = Object.Instantiate(ItemStand.GetAttachGameObject(display), attach).transform;
-            display_transform.name = item.name;
-            display_transform.localPosition = display.transform.localPosition + orientation.m_position;
-            display_transform.localRotation = display.transform.localRotation * Quaternion.Euler(orientation.m_rotation);
+            Transform displayed = Object.Instantiate(ItemStand.GetAttachGameObject(display), attach).transform;
+            displayed.name = item.name;
+            displayed.localPosition = display.transform.localPosition + orientation.m_position;
+            displayed.localRotation = display.transform.localRotation * Quaternion.Euler(orientation.m_rotation);
             // Scale is multiplied per axis. A display scale of 1, an item scale of 1.5 and an
             // orientation scale of 0.8 give 1.2. The item scale is taken at level 1.
-            display_transform.localScale = Vector3.Scale(Vector3.Scale(display.transform.localScale, data.GetScale(1)), orientation.m_scale);
+            displayed.localScale = Vector3.Scale(Vector3.Scale(display.transform.localScale, data.GetScale(1)), orientation.m_scale);
 
             // the display keeps its own colliders, which would stop the piece sitting on its stand
             int nonsolid = LayerMask.NameToLayer("piece_nonsolid");
-            foreach (Collider collider in display_transform.GetComponentsInChildren<Collider>(true))
+            foreach (Collider collider in displayed.GetComponentsInChildren<Collider>(true))
             {
                 collider.gameObject.layer = nonsolid;
             }

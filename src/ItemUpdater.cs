@@ -624,8 +624,8 @@ namespace RecipeManager
             // No station, or one set to none, yields null.
             if (string.IsNullOrEmpty(configured) || StationRef.IsNone(configured)) return null;
 
-            CraftingStation register = StationRef.Resolve(configured);
-            if (register != null) return StationRef.NameOf(register);
+            CraftingStation station = StationRef.Resolve(configured);
+            if (station != null) return StationRef.NameOf(station);
 
             // Text starting with "$" looks like a name token rather than a prefab name, so it gets
             // a warning. Any other unmatched text is passed through unchanged.

@@ -283,7 +283,7 @@ namespace RecipeManager
 
                 // The renderer's own local-to-world matrix followed by the root's world-to-local
                 // matrix takes a mesh-space point into the prefab's space.
-                var uses = toLocal * renderer.transform.localToWorldMatrix;
+                var meshToPrefab = toLocal * renderer.transform.localToWorldMatrix;
                 var min = mesh.bounds.min;
                 var max = mesh.bounds.max;
 
@@ -292,7 +292,7 @@ namespace RecipeManager
                 // picks z, so corner 5 is max x, min y, max z.
                 for (var corner = 0; corner < 8; corner++)
                 {
-                    var point = uses.MultiplyPoint3x4(new Vector3(
+                    var point = meshToPrefab.MultiplyPoint3x4(new Vector3(
                         (corner & 1) == 0 ? min.x : max.x,
                         (corner & 2) == 0 ? min.y : max.y,
                         (corner & 4) == 0 ? min.z : max.z));

@@ -104,7 +104,7 @@ internal static class RecipeFields
         IList<Ingrediant> ingredients, Piece.Requirement[] modified,
         Func<Piece.Requirement, string> itemName)
     {
-        var changed = false;
+        var anyUpgrader = false;
         // ingredients[i] must be the ingredient built[i] was made from. Both lists have the same
         // length and order.
         for (var i = 0; i < built.Length; i++)
@@ -118,12 +118,12 @@ internal static class RecipeFields
             built[i].m_recover = ingredient.recover ?? existing?.m_recover ?? DefaultRecover(upgrader);
             built[i].m_extraAmountOnlyOneIngredient =
                 ingredient.anyOneExtraAmount ?? existing?.m_extraAmountOnlyOneIngredient ?? 0;
-            changed |= upgrader;
+            anyUpgrader |= upgrader;
         }
 
         // If even one listed ingredient is an upgrader resource, the original's upgrader resources
         // are all dropped.
-        if (changed || modified == null) return built;
+        if (anyUpgrader || modified == null) return built;
         // Upgrader resources left out of the ingredients are kept, as copies.
         var requirements = new List<Piece.Requirement>(built);
         foreach (var requirement in modified)

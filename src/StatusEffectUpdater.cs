@@ -135,9 +135,9 @@ namespace RecipeManager
             // Otherwise everything from the first line that begins with the prefix is cut, so
             // "Warm\n$item_food_health: <color=orange>+10</color>" gives "Warm". A line of the
             // effect's own text that begins with the prefix is cut as well.
-            int bonusLines = tooltip.StartsWith(BonusLineStart, StringComparison.Ordinal) ?
+            int bonusStart = tooltip.StartsWith(BonusLineStart, StringComparison.Ordinal) ?
                 0 : tooltip.IndexOf("\n" + BonusLineStart, StringComparison.Ordinal);
-            return bonusLines < 0 ? tooltip : tooltip.Substring(0, bonusLines);
+            return bonusStart < 0 ? tooltip : tooltip.Substring(0, bonusStart);
         }
 
         // Writes one line as the label and the signed bonus; a missing or zero bonus is left out.
@@ -1013,9 +1013,9 @@ namespace RecipeManager
         original.WriteTo(effect);
 
         // Records what the entries change, so the next revert puts it back.
-        FieldSnapshot applied = FieldSnapshot.Of(effect, WrittenFields);
+        FieldSnapshot before = FieldSnapshot.Of(effect, WrittenFields);
         WriteEntries(prefab, effect, entries);
-        original.RecordChanges(applied, effect);
+        original.RecordChanges(before, effect);
       }
 
       private static void WriteEntries(string prefab, StatusEffect effect,
