@@ -451,9 +451,9 @@ namespace RecipeManager
             {
                 addition.adrenaline = new AdrenalineStats
                 {
-                    max = shared.m_maxAdrenaline > 0f ? shared.m_maxAdrenaline : (float?)null,
-                    block = isBlocker ? shared.m_blockAdrenaline : (float?)null,
-                    perfectBlock = isBlocker ? shared.m_perfectBlockAdrenaline : (float?)null
+                    max = shared.m_maxAdrenaline > 0f ? shared.m_maxAdrenaline : null,
+                    block = isBlocker ? shared.m_blockAdrenaline : null,
+                    perfectBlock = isBlocker ? shared.m_perfectBlockAdrenaline : null
                 };
             }
 
@@ -480,7 +480,7 @@ namespace RecipeManager
                 {
                     equipped = shared.m_equipStatusEffect?.name,
                     onHit = shared.m_attackStatusEffect?.name,
-                    onHitChance = shared.m_attackStatusEffect != null ? shared.m_attackStatusEffectChance : (float?)null,
+                    onHitChance = shared.m_attackStatusEffect != null ? shared.m_attackStatusEffectChance : null,
                     perfectBlock = shared.m_perfectBlockStatusEffect?.name,
                     fullAdrenaline = shared.m_fullAdrenalineSE?.name
                 };
@@ -516,7 +516,7 @@ namespace RecipeManager
             lightning = damages.m_lightning,
             poison = damages.m_poison,
             spirit = damages.m_spirit,
-            nonPlayer = damages.m_nonPlayer == 0f ? (float?)null : damages.m_nonPlayer
+            nonPlayer = damages.m_nonPlayer == 0f ? null : damages.m_nonPlayer
         };
 
         /// <summary>
@@ -558,10 +558,10 @@ namespace RecipeManager
                 damageMultiplier = attack.m_damageMultiplier,
                 forceMultiplier = attack.m_forceMultiplier,
                 staggerMultiplier = attack.m_staggerMultiplier,
-                lastChainDamageMultiplier = attack.m_attackChainLevels > 1 ? attack.m_lastChainDamageMultiplier : (float?)null,
-                damageMultiplierPerMissingHealth = attack.m_damageMultiplierPerMissingHP == 0f ? (float?)null : attack.m_damageMultiplierPerMissingHP,
-                damageMultiplierByHealthMissing = attack.m_damageMultiplierByTotalHealthMissing == 0f ? (float?)null : attack.m_damageMultiplierByTotalHealthMissing,
-                staminaReturnPerMissingHealth = attack.m_staminaReturnPerMissingHP == 0f ? (float?)null : attack.m_staminaReturnPerMissingHP,
+                lastChainDamageMultiplier = attack.m_attackChainLevels > 1 ? attack.m_lastChainDamageMultiplier : null,
+                damageMultiplierPerMissingHealth = attack.m_damageMultiplierPerMissingHP == 0f ? null : attack.m_damageMultiplierPerMissingHP,
+                damageMultiplierByHealthMissing = attack.m_damageMultiplierByTotalHealthMissing == 0f ? null : attack.m_damageMultiplierByTotalHealthMissing,
+                staminaReturnPerMissingHealth = attack.m_staminaReturnPerMissingHP == 0f ? null : attack.m_staminaReturnPerMissingHP,
                 range = attack.m_attackRange,
                 height = attack.m_attackHeight,
                 angle = attack.m_attackAngle,
@@ -579,7 +579,7 @@ namespace RecipeManager
                 hitNoise = attack.m_attackHitNoise,
                 spawnOnTrigger = attack.m_spawnOnTrigger != null ? attack.m_spawnOnTrigger.name : null,
                 spawnOnHit = attack.m_spawnOnHit != null ? attack.m_spawnOnHit.name : null,
-                spawnOnHitChance = attack.m_spawnOnHit != null ? attack.m_spawnOnHitChance : (float?)null,
+                spawnOnHitChance = attack.m_spawnOnHit != null ? attack.m_spawnOnHitChance : null,
                 projectile = attack.m_attackProjectile != null || attack.m_attackType == Attack.AttackType.Projectile ? new ProjectileStats
                 {
                     prefab = attack.m_attackProjectile != null ? attack.m_attackProjectile.name : null,

@@ -84,7 +84,7 @@ namespace RecipeManager
             recipe.m_repairStation = Station(key, "repairAt", mod.repairAt, modify ? original.m_repairStation : null, modify);
 
             // Only a Modify passes the original's settings to Resolve; an Add passes null.
-            RecipeFields.Resolve(mod, modify ? RecipeFields.RecipeSettings.From(original) : (RecipeFields.RecipeSettings?)null).ApplyTo(recipe);
+            RecipeFields.Resolve(mod, modify ? RecipeFields.RecipeSettings.From(original) : null).ApplyTo(recipe);
 
             if (resources != null)
             {

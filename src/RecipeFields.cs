@@ -68,7 +68,7 @@ internal static class RecipeFields
     internal static void Capture(RecipeSettings settings, RecipeModification into)
     {
         // A null here reads back as enabled only when the action is not the enum default.
-        into.enabled = settings.Enabled ? null : (bool?)false;
+        into.enabled = settings.Enabled ? null : false;
         into.upgradeOnly = settings.UpgradeOnly ? true : null;
         into.listSortWeight = settings.ListSortWeight == DefaultListSortWeight ? null : settings.ListSortWeight;
         // The comparison is exact, so any value other than exactly 1 is written out.

@@ -96,7 +96,7 @@ namespace RecipeManager
                 repairAt = StationRef.NameOf(recipe.m_repairStation),
                 recipe = new SimpleRecipe
                 {
-                    anyOneResource = recipe.m_requireOnlyOneIngredient ? (bool?)true : null,
+                    anyOneResource = recipe.m_requireOnlyOneIngredient ? true : null,
                     ingredients = new List<Ingrediant>()
                 }
             };

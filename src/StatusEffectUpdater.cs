@@ -415,10 +415,10 @@ namespace RecipeManager
                 category = string.IsNullOrEmpty(effect.m_category) ? null : effect.m_category,
                 duration = effect.m_ttl,
                 cooldown = effect.m_cooldown == 0f ? null : effect.m_cooldown,
-                hidden = effect.m_hidden ? (bool?)true : null,
-                flashIcon = effect.m_flashIcon ? (bool?)true : null,
-                cooldownIcon = effect.m_cooldownIcon ? (bool?)true : null,
-                attributes = effect.m_attributes == 0 ? null : (StatusEffect.StatusAttribute?)effect.m_attributes,
+                hidden = effect.m_hidden ? true : null,
+                flashIcon = effect.m_flashIcon ? true : null,
+                cooldownIcon = effect.m_cooldownIcon ? true : null,
+                attributes = effect.m_attributes == 0 ? null : effect.m_attributes,
                 activationAnimation = effect.m_cooldown != 0f ? effect.m_activationAnimation : null
             };
 
@@ -435,7 +435,7 @@ namespace RecipeManager
                     startType = effect.m_startMessageType,
                     stopType = effect.m_stopMessageType,
                     // The repeat type is only written when there is a repeat message to go with it.
-                    repeatType = string.IsNullOrEmpty(effect.m_repeatMessage) ? (MessageHud.MessageType?)null : effect.m_repeatMessageType
+                    repeatType = string.IsNullOrEmpty(effect.m_repeatMessage) ? null : effect.m_repeatMessageType
                 };
             }
 
@@ -482,7 +482,7 @@ namespace RecipeManager
                 upFront = NonZero(stats.m_staminaUpFront),
                 overTime = NonZero(stats.m_staminaOverTime),
                 overTimeDuration = NonZero(stats.m_staminaOverTimeDuration),
-                overTimeIsFraction = stats.m_staminaOverTimeIsFraction ? (bool?)true : null,
+                overTimeIsFraction = stats.m_staminaOverTimeIsFraction ? true : null,
                 drainPerSecond = NonZero(stats.m_staminaDrainPerSec),
                 regenMultiplier = NotOne(stats.m_staminaRegenMultiplier),
                 runDrain = NonZero(stats.m_runStaminaDrainModifier)

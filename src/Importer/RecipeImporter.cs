@@ -404,7 +404,7 @@ namespace RecipeManager.Importer
                 prefab = item,
                 craftCost = 0,
                 upgradeCost = 0,
-                upgraderResource = WackyImporter.IsUpgrader(item) ? true : (bool?)null
+                upgraderResource = WackyImporter.IsUpgrader(item) ? true : null
             };
             ingredients.Add(existing);
             return existing;

@@ -358,7 +358,7 @@ namespace RecipeManager.Importer
             {
                 prefab = prefab,
                 craftCost = (short)amount,
-                upgraderResource = IsUpgrader(prefab) ? (bool?)true : null,
+                upgraderResource = IsUpgrader(prefab) ? true : null,
                 upgradeCost = (short)level,
                 recover = refund,
             };

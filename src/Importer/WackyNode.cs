@@ -240,7 +240,7 @@ namespace RecipeManager.Importer
             }
             // Gives null for text that is not a number, and never records it as invalid.
             return float.TryParse(ScalarText(value).Trim().Replace(',', '.'), NumberStyles.Float, CultureInfo.InvariantCulture, out float number)
-                ? (float?)number : null;
+                ? number : null;
         }
 
         /// <summary>Every field that was set but has no RecipeManager equivalent, with the reason, recursively.</summary>
