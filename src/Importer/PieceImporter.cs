@@ -17,14 +17,14 @@ internal static class PieceImporter
     // Fields RecipeManager does not carry over, with the reason the report gives for each.
     private static readonly Dictionary<string, string> Reasons = new()
     {
-        ["repairPiece"] = "RecipeManager has no setting for this",
+        ["repairPiece"] = WackyImporter.NoEquivalent,
         ["wearNTearData.minToolTier"] = NeverApplied,
         ["wearNTearData.snowDamageImmune"] = NeverApplied,
         ["wearNTearData.outsideRequiredBiomeDamage"] = NeverApplied,
         ["craftingStationData.cStationCustomIcon"] = Displays,
         ["craftingStationData.useAnimation"] = "changing how a station is used can leave players stuck in its animation",
         ["craftingStationData.upgrader"] = "turning a station into a Forge of Potential is not part of RecipeManager",
-        ["comfort.comfortObjectName"] = "RecipeManager has no setting for this",
+        ["comfort.comfortObjectName"] = WackyImporter.NoEquivalent,
         ["material"] = Displays,
         ["damagedMaterial"] = Displays,
         ["sizeMultiplier"] = Displays,
@@ -47,7 +47,7 @@ internal static class PieceImporter
         ("m_lightning", HitData.DamageType.Lightning),
         ("m_poison", HitData.DamageType.Poison),
         ("m_spirit", HitData.DamageType.Spirit),
-        ("m_nonPlayer", (HitData.DamageType)2048)
+        ("m_nonPlayer", HitData.DamageType.NonPlayer)
     };
 
     /// <summary>

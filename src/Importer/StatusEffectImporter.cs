@@ -28,19 +28,19 @@ internal static class StatusEffectImporter
 	/// </summary>
 	private static readonly Dictionary<string, string> Reasons = new()
 	{
-		["ReapplyCooldown"] = "needs a game patch that RecipeManager does not have",
+		["ReapplyCooldown"] = WackyImporter.NeedsPatch,
 		["EndingStatusEffect"] = "starting another effect when this one ends needs a game patch that RecipeManager does not have",
-		["StartEffect_PLUS"] = "visual changes are not part of RecipeManager, a texture override in its Textures folder can do some of this",
-		["StopEffect_PLUS"] = "visual changes are not part of RecipeManager, a texture override in its Textures folder can do some of this",
-		["SeShield"] = "shield, poison and frost effects are not part of RecipeManager's status effects",
-		["SePoison"] = "shield, poison and frost effects are not part of RecipeManager's status effects",
-		["SeFrost"] = "shield, poison and frost effects are not part of RecipeManager's status effects",
+		["StartEffect_PLUS"] = WackyImporter.Visual,
+		["StopEffect_PLUS"] = WackyImporter.Visual,
+		["SeShield"] = OtherKinds,
+		["SePoison"] = OtherKinds,
+		["SeFrost"] = OtherKinds,
 		["IconName"] = "WackysDatabase's dumps only note the icon here, CustomIcon is what changes it",
 		["RepeatInterval"] = "WackysDatabase reads this but never applies it",
-		["m_tickTimer"] = "this is the effect's running state, not a setting",
-		["m_healthOverTimeTimer"] = "this is the effect's running state, not a setting",
-		["m_healthOverTimeTicks"] = "this is the effect's running state, not a setting",
-		["m_healthOverTimeTickHP"] = "this is the effect's running state, not a setting"
+		["m_tickTimer"] = RunningState,
+		["m_healthOverTimeTimer"] = RunningState,
+		["m_healthOverTimeTicks"] = RunningState,
+		["m_healthOverTimeTickHP"] = RunningState
 	};
 
 	/// <summary>The field on the game's effect that a yaml key is compared with, where the two names differ.</summary>

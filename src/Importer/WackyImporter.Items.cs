@@ -26,21 +26,21 @@ internal static class ItemImporter
     private static readonly Dictionary<string, string> Reasons = new()
     {
         // ----- Things RecipeManager has no setting for -----------------------------------------
-        { "FoodStats.feastStacks", "RecipeManager has no setting for this" },
-        { "SE_SET_Equips", "needs a game patch that RecipeManager does not have" },
-        { "SE_SET_Equip.HideEquipEffectsUntilSetComplete", "needs a game patch that RecipeManager does not have" },
+        { "FoodStats.feastStacks", WackyImporter.NoEquivalent },
+        { "SE_SET_Equips", WackyImporter.NeedsPatch },
+        { "SE_SET_Equip.HideEquipEffectsUntilSetComplete", WackyImporter.NeedsPatch },
 
         // ----- Visuals: RecipeManager never edits a visual, a Textures override can --------------
-        { "material", "visual changes are not part of RecipeManager, a texture override in its Textures folder can do some of this" },
-        { "materials", "visual changes are not part of RecipeManager, a texture override in its Textures folder can do some of this" },
-        { "customVisual", "visual changes are not part of RecipeManager, a texture override in its Textures folder can do some of this" },
-        { "snapshotRotation", "visual changes are not part of RecipeManager, a texture override in its Textures folder can do some of this" },
-        { "snapshotOnMaterialChange", "visual changes are not part of RecipeManager, a texture override in its Textures folder can do some of this" },
-        { "sizeMultiplier", "visual changes are not part of RecipeManager, a texture override in its Textures folder can do some of this" },
-        { "GEffects", "visual changes are not part of RecipeManager, a texture override in its Textures folder can do some of this" },
-        { "GEffectsPLUS", "visual changes are not part of RecipeManager, a texture override in its Textures folder can do some of this" },
-        { "AEffects", "visual changes are not part of RecipeManager, a texture override in its Textures folder can do some of this" },
-        { "AEffectsPLUS", "visual changes are not part of RecipeManager, a texture override in its Textures folder can do some of this" },
+        { "material", WackyImporter.Visual },
+        { "materials", WackyImporter.Visual },
+        { "customVisual", WackyImporter.Visual },
+        { "snapshotRotation", WackyImporter.Visual },
+        { "snapshotOnMaterialChange", WackyImporter.Visual },
+        { "sizeMultiplier", WackyImporter.Visual },
+        { "GEffects", WackyImporter.Visual },
+        { "GEffectsPLUS", WackyImporter.Visual },
+        { "AEffects", WackyImporter.Visual },
+        { "AEffectsPLUS", WackyImporter.Visual },
 
         // ----- Whole-item shape: deleting these can leave the weapon stuck ----------------------
         { "m_itemType", "changing what kind of item it is can break equipping it" },
@@ -48,8 +48,8 @@ internal static class ItemImporter
         { "m_animationState", "changing what kind of item it is can break equipping it" },
 
         // ----- Attack internals: RecipeManager changes an attack's numbers, not its shape --------
-        { "Custom_AttackSpeed", "needs a game patch that RecipeManager does not have" },
-        { "ReloadTimeMultiplier", "needs a game patch that RecipeManager does not have" },
+        { "Custom_AttackSpeed", WackyImporter.NeedsPatch },
+        { "ReloadTimeMultiplier", WackyImporter.NeedsPatch },
         { "Attack_status_effect",
             "a status effect for one attack needs a game patch that RecipeManager does not have, the item's own onHit effect covers both attacks" },
         { "Attack_status_effect_chance",
