@@ -135,11 +135,11 @@ internal static class PieceImporter
         Category(raw, mod, result);
         Tool(raw, mod, prefab, add, name, result);
         // Only above 1. A value of one means the same as leaving it out.
-        float? station = raw.Peek("minStationLevel");
+        float? minStationLevel = raw.Peek("minStationLevel");
         // Peek does not account for the key, so each branch must: Int converts it, and Use records
         // why nothing was written. For example, 2.5 takes the Int branch, while 1 or 0 is left to
         // the game.
-        if (station.HasValue && station.Value > 1f)
+        if (minStationLevel.HasValue && minStationLevel.Value > 1f)
             mod.minStationLevel = raw.Int("minStationLevel", "minStationLevel");
         else
             raw.Use("minStationLevel", "1 or less, the game's own");

@@ -339,7 +339,7 @@ namespace RecipeManager.Importer
             // An amount or upgrade amount that is not a whole number falls back to 1, with a
             // warning.
             int amount = parts.Length > 1 ? ParseInt(parts[1], 1, where, result) : 1;
-            int level = parts.Length > 2 ? ParseInt(parts[2], 1, where, result) : 1;
+            int upgradeAmount = parts.Length > 2 ? ParseInt(parts[2], 1, where, result) : 1;
             // The refund flag is only read from a requirement of exactly four parts.
             bool refund = true;
             if (parts.Length == 4)
@@ -359,7 +359,7 @@ namespace RecipeManager.Importer
                 prefab = prefab,
                 craftCost = (short)amount,
                 upgraderResource = IsUpgrader(prefab) ? true : null,
-                upgradeCost = (short)level,
+                upgradeCost = (short)upgradeAmount,
                 recover = refund,
             };
             return ingrediant;
@@ -451,8 +451,8 @@ namespace RecipeManager.Importer
                         && Math.Abs(number - i) < 0.0001f;
                 case float f:
                     // A comma is taken as the decimal point, so "1,5" reads as 1.5.
-                    return float.TryParse(text.Replace(',', '.'), NumberStyles.Float, CultureInfo.InvariantCulture, out float accurate)
-                        && Math.Abs(accurate - f) < 0.0001f;
+                    return float.TryParse(text.Replace(',', '.'), NumberStyles.Float, CultureInfo.InvariantCulture, out float parsed)
+                        && Math.Abs(parsed - f) < 0.0001f;
                 case string s:
                     return s == text;
                 case Enum e:
