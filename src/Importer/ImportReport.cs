@@ -41,12 +41,8 @@ namespace RecipeManager.Importer
         result.Dropped.Add(dropped.Key + " - " + dropped.Value);
       }
 
-      foreach (var unread in node.Unread())
+      foreach (var (path, field, value) in node.Unread())
       {
-        var path = unread.Item1;
-        var field = unread.Item2;
-        var value = unread.Item3;
-
         // Left out, but already the game's value, so nothing was lost by it.
         if (sameAsGame != null && sameAsGame(field, value))
         {

@@ -416,7 +416,7 @@ internal static class PieceImporter
                 foreach (string key in extensions[i].Keys().ToList())
                     extensions[i].Drop(key, "a piece can only upgrade one station in RecipeManager, the first one is used");
         }
-        WackyNode container = Part<global::Container>(node, "contData", prefab);
+        WackyNode container = Part<Container>(node, "contData", prefab);
         if (container != null)
         {
             mod.container = new ContainerSettings

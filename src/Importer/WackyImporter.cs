@@ -354,7 +354,7 @@ namespace RecipeManager.Importer
             {
                 result.Warnings.Add($"{where} says not to refund {prefab}, but WackysDatabase ignores that when a requirement has more than four parts and refunds it, so the import does too");
             }
-            Ingrediant ingrediant = new Ingrediant
+            return new Ingrediant
             {
                 prefab = prefab,
                 craftCost = (short)amount,
@@ -362,7 +362,6 @@ namespace RecipeManager.Importer
                 upgradeCost = (short)upgradeAmount,
                 recover = refund,
             };
-            return ingrediant;
         }
 
         internal static int ParseInt(string text, int fallback, string where, ImportReport.FileResult result)
