@@ -226,7 +226,7 @@ namespace RecipeManager
                 Logger.LogInfo("Starting to dump items");
             }
 
-            string outputPath = Path.Combine(BepInEx.Paths.ConfigPath, "RecipeManager", DumpFileName);
+            string outputPath = Path.Combine(ValConfig.GetSecondaryConfigDirectoryPath(), DumpFileName);
             ItemAdditionCollection dump = new ItemAdditionCollection();
 
             // ToList iterates over a copy, so the loop is not disturbed if m_items changes while

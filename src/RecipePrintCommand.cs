@@ -36,7 +36,7 @@ namespace RecipeManager
 
             // Only the first argument is used. With no argument, every recipe is written.
             string filter = (args != null && args.Length > 0) ? args[0] : null;
-            string path = Path.Combine(Paths.ConfigPath, "RecipeManager", DumpFileName);
+            string path = Path.Combine(ValConfig.GetSecondaryConfigDirectoryPath(), DumpFileName);
 
             RecipeModificationCollection collection = new RecipeModificationCollection();
             foreach (Recipe recipe in ObjectDB.instance.m_recipes.ToList())

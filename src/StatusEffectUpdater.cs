@@ -353,7 +353,7 @@ namespace RecipeManager
 
             // Only the first argument is used. With no argument, every effect is written.
             string filter = (args != null && args.Length > 0) ? args[0] : null;
-            string path = Path.Combine(Paths.ConfigPath, "RecipeManager", DumpFileName);
+            string path = Path.Combine(ValConfig.GetSecondaryConfigDirectoryPath(), DumpFileName);
 
             StatusEffectCollection collection = new StatusEffectCollection();
             foreach (StatusEffect statusEffect in ObjectDB.instance.m_StatusEffects.ToList())
