@@ -577,7 +577,7 @@ namespace RecipeManager
 
             // Unset fields fall back to one crafted, station level 1 and all ingredients required.
             // Repair happens at the crafting station unless repairAt is set.
-            var configuration = new Jotunn.Configs.RecipeConfig
+            var configuration = new RecipeConfig
             {
                 Name = $"Recipe_{def.prefab}",
                 Item = def.prefab,

@@ -50,7 +50,7 @@ namespace RecipeManager.Common
                 return;
             }
             reloadPending = true;
-            BepInEx.ThreadingHelper.Instance.StartCoroutine(ReloadWhenSettled());
+            ThreadingHelper.Instance.StartCoroutine(ReloadWhenSettled());
         }
 
         private System.Collections.IEnumerator ReloadWhenSettled()
