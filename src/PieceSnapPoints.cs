@@ -19,7 +19,7 @@ namespace RecipeManager
     /// <summary>
     ///   Snap points that pieces.yml gives a piece, listed or worked out from its model.
     ///
-    ///   Points this pass adds are tracked so they can be taken back, and points a prefab
+    ///   Points RecipeManager adds are tracked so they can be taken back, and points a prefab
     ///   already had are hidden rather than destroyed, so a revert can show them again.
     /// </summary>
     static class PieceSnapPoints
@@ -28,7 +28,7 @@ namespace RecipeManager
         /// so a revert can show them again.</summary>
         private static readonly List<GameObject> Hidden = new List<GameObject>();
 
-        /// <summary>Every point this pass gave a prefab, so a later load can take them back.</summary>
+        /// <summary>Every point RecipeManager gave a prefab, so a later load can take them back.</summary>
         private static readonly List<GameObject> Added = new List<GameObject>();
 
         /// <summary>Pieces that have already been told about, so the log line happens once.</summary>
@@ -41,7 +41,7 @@ namespace RecipeManager
         private const string DefaultName = "_snappoint";
 
         /// <summary>
-        ///   Takes away every point this pass gave a prefab, and shows again any it hid.
+        ///   Takes away every point RecipeManager gave a prefab, and shows again any it hid.
         /// </summary>
         internal static void RevertAll()
         {
@@ -153,7 +153,7 @@ namespace RecipeManager
         }
 
         /// <summary>
-        ///   Takes the snap points off a prefab. A point this pass gave is destroyed; any other is
+        ///   Takes the snap points off a prefab. A point RecipeManager gave is destroyed; any other is
         ///   untagged and kept, so a revert can show it again.
         /// </summary>
         private static void TakeAway(GameObject prefab)
@@ -171,7 +171,7 @@ namespace RecipeManager
 
             foreach (var point in found)
             {
-                // Remove returns true only for a point this pass added, so those are the only ones
+                // Remove returns true only for a point RecipeManager added, so those are the only ones
                 // destroyed.
                 if (Added.Remove(point))
                 {
