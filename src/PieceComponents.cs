@@ -107,15 +107,15 @@ namespace RecipeManager
 
 			// Snapshots are grouped by prefab name, and within a group they are matched by
 			// component identity.
-			if (!Originals.TryGetValue(prefab.name, out List<(Component, FieldSnapshot)> snapshots))
+			if (!Originals.TryGetValue(prefab.name, out List<(Component component, FieldSnapshot original)> snapshots))
 			{
-				snapshots = new List<(Component, FieldSnapshot)>();
+				snapshots = new List<(Component component, FieldSnapshot original)>();
 				Originals.Add(prefab.name, snapshots);
 			}
 
 			// Recording only once keeps a second apply from storing values that were already
 			// modified as the originals.
-			if (!snapshots.Exists(entry => entry.Item1 == part))
+			if (!snapshots.Exists(entry => entry.component == part))
 			{
 				snapshots.Add((part, FieldSnapshot.Of(part, fields)));
 			}

@@ -8,7 +8,7 @@ namespace RecipeManager.Common
   // type hierarchy; fields a type does not have are skipped.
   internal class FieldSnapshot
   {
-    private const BindingFlags Instance = BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic;
+    private const BindingFlags InstanceFields = BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic;
 
     private readonly List<(FieldInfo Field, object Value)> values = new List<(FieldInfo, object)>();
 
@@ -85,7 +85,7 @@ namespace RecipeManager.Common
       {
         // Each level is searched with DeclaredOnly, because GetField does not return private
         // fields declared on a base type.
-        FieldInfo field = current.GetField(name, Instance | BindingFlags.DeclaredOnly);
+        FieldInfo field = current.GetField(name, InstanceFields | BindingFlags.DeclaredOnly);
         if (field != null)
           return field;
       }
