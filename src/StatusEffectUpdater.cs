@@ -312,7 +312,7 @@ namespace RecipeManager
         /// A null or empty skill name leaves the field alone. A name that cannot be resolved is
         /// warned about and also leaves the field alone.
         /// </summary>
-        private static void SetSkill(ref Skills.SkillType field, string configured, string effect)
+        private static void SetSkill(ref Skills.SkillType field, string configured, string prefab)
         {
             if (string.IsNullOrEmpty(configured))
             {
@@ -325,7 +325,7 @@ namespace RecipeManager
             }
             else
             {
-                Logger.LogWarning(effect + " uses the skill " + configured + ", which does not exist. That setting is left as it is.");
+                Logger.LogWarning(prefab + " uses the skill " + configured + ", which does not exist. That setting is left as it is.");
             }
         }
     }
@@ -778,12 +778,12 @@ namespace RecipeManager
 
         // Repeated passes, so an added effect can copy another added one.
         List<(string Prefab, List<KeyValuePair<string, StatusEffectDefinition>> Entries)> pending = adds;
-        var copied = true;
+        var appliedAny = true;
         // Stops once a pass adds nothing. Groups left over copy an effect that never appears, or copy
         // each other: A copying B and B copying A both stay pending.
-        while (pending.Count > 0 && copied)
+        while (pending.Count > 0 && appliedAny)
         {
-          copied = false;
+          appliedAny = false;
           // A copy of the list, because matched groups are removed from pending during the pass.
           foreach ((string prefab, List<KeyValuePair<string, StatusEffectDefinition>> entries) in pending.ToList())
           {
@@ -795,7 +795,7 @@ namespace RecipeManager
             }
 
             pending.RemoveAll(group => group.Prefab == prefab);
-            copied = true;
+            appliedAny = true;
             // The group counts as done even if TryApply logs a failure, so a bad group is not retried
             // forever.
             TryApply(prefab, entries, () => AddEffect(prefab, entries, source));
