@@ -56,7 +56,7 @@ internal static class PieceImporter
     /// static fields initialize in textual order.
     /// </summary>
     private const string NeverApplied = "WackysDatabase reads this but never applies it";
-    private const string Displays = "visual changes are not part of RecipeManager, a texture override in its Textures folder can do some of this";
+    private const string Displays = WackyImporter.Visual;
     private const string NewPart = "giving a piece a part it does not have is not part of RecipeManager, only changing the parts it has";
 
     internal static void Import(WackyImporter ctx, WackyFile file)
